@@ -1,0 +1,61 @@
+using System.Text;
+using System.Text.Json;
+using Microsoft.Win32;
+
+namespace RenvoNor;
+
+public partial class MainForm : Form
+{
+    // 61 ganhou um endereço SÓ DELE (host novo, masterUrl em localstorage). Quem veio da
+    // versão antiga para atualizaava o THE HIVE no 93 e ficava parada, sem avisar. Aqui
+    // descobrimos onde o THE HIVE mora HOJE e mandamos o navegador para lá, uma vez só.
+    private async Task MigrarParaHiveAsync()
+    {
+        try
+        {
+            var json = await Http.GetStringAsync($"{BaseUrl}/api/apps/config?platform=windows");
+            using var doc = JsonDocument.Parse(json);
+            var raiz = doc.RootElement;
+            if (raiz.TryGetProperty("ok", out var ok) && ok.GetBoolean()
+                && raiz.TryGetProperty("master_url", out var mm)
+                && MesmaOrigemSegura(mm.GetString(), out var onde) && onde != masterUrl)
+            {
+                masterUrl = onde;
+                webView.CoreWebView2?.Navigate(onde);
+            }
+        }
+        catch { /* sem config: segue na origem que o chamador já abriu */ }
+    }
+
+    // Em queda, não fecha. Vigia em silêncio até o VPS com a Case voltar,
+    // e então reabre no mesmo lugar, pronto para uso.
+    private void EntrarModoReconexao()
+    {
+        if (semConexao || reconexaoTimer != null) return;
+        semConexao = true;
+        lblStatus.Invoke(() =>
+        {
+            lblStatus.Text = "Sem conexão com a central. Tentando o endereço reserva...";
+            lblStatus.BackColor = Color.OrangeRed;
+        });
+        reconexaoTimer = new System.Windows.Forms.Timer { Interval = 10000 };
+        reconexaoTimer.Tick += async (_, _) =>
+        {
+            if (!semConexao) { reconexaoTimer?.Stop(); return; }
+            try
+            {
+                using var r = await Http.GetAsync($"{BaseUrl}/health");
+                if (r.IsSuccessStatusCode)
+                {
+                    semConexao = false;
+                    reconexaoTimer?.Stop();
+                    Registro.Escrever("conexao voltou");
+                    CheckUpdate();
+                    webView.CoreWebView2?.Navigate(masterUrl);
+                }
+            }
+            catch { /* segue tentando */ }
+        };
+        reconexaoTimer.Start();
+    }
+}
