@@ -57,7 +57,7 @@ public partial class MainForm : Form
             if (ligado)
             {
                 // --bandeja: este processo abre direto na bandeja.
-                var exe = Environment.ProcessPath ?? "";
+                var exe = Application.ExecutablePath ?? "";
                 if (!string.IsNullOrEmpty(exe))
                     chave.SetValue(NomeNoInicio, $"\"{exe}\" --bandeja");
             }
@@ -113,6 +113,7 @@ public partial class MainForm : Form
             chaveDoAparelho = Chave.Ler();
             GravarCookieDaChave();
             core.Navigate(masterUrl);
+            _ = MigrarParaHiveAsync();
 
             filaTimer.Interval = 5000;
             filaTimer.Tick += async (_, _) => await CicloDaFila();
@@ -124,6 +125,14 @@ public partial class MainForm : Form
 
             reconexaoTimer.Interval = 5000;
             reconexaoTimer.Tick += async (_, _) => await TentarReconectar();
+
+            terminalTimer.Interval = 3000;
+            terminalTimer.Tick += (_, _) =>
+            {
+                terminalTimer.Stop();
+                Registro.Escrever("abrindo o mini terminal");
+                webView.CoreWebView2?.Navigate(miniTerminalUrl);
+            };
 
             await SyncRemoteConfig();
             await CheckUpdate();
@@ -198,7 +207,6 @@ public partial class MainForm : Form
                 if (i > 0) await Task.Delay(700);
                 try
                 {
-                    externo.Timeout = TimeSpan.FromSeconds(6);
                     using var resposta = await externo.GetAsync("https://www.gstatic.cn/generate_204", HttpCompletionOption.ResponseHeadersRead);
                     codigo = resposta.StatusCode;
                     break; // a rede responde, só o painel é que não chega
@@ -230,7 +238,6 @@ public partial class MainForm : Form
                     webView.CoreWebView2.Navigate(BaseUrl);
                 return;
             }
-            externo.Timeout = TimeSpan.FromSeconds(6);
             using var resposta = await externo.GetAsync("https://www.gstatic.cn/generate_204");
             reconexaoTentativas++;
             reconexaoTimer.Stop();
@@ -404,7 +411,7 @@ public partial class MainForm : Form
             using (var resp = await http.GetAsync(link, HttpCompletionOption.ResponseHeadersRead))
             {
                 resp.EnsureSuccessStatusCode();
-                await using var fs = new FileStream(instalador, FileMode.Create, FileAccess.Write, FileShare.None);
+                using var fs = new FileStream(instalador, FileMode.Create, FileAccess.Write, FileShare.None);
                 await resp.Content.CopyToAsync(fs);
             }
             if (new FileInfo(instalador).Length < 1_048_576) throw new Exception("arquivo incompleto");
@@ -414,8 +421,8 @@ public partial class MainForm : Form
                 string calculado;
                 using (var sha = System.Security.Cryptography.SHA256.Create())
                 {
-                    await using var fs = File.OpenRead(instalador);
-                    calculado = Convert.ToHexString(await sha.ComputeHashAsync(fs)).ToLowerInvariant();
+                    using var fs = File.OpenRead(instalador);
+                    calculado = BitConverter.ToString(await Task.Run(() => sha.ComputeHash(fs))).Replace("-", "").ToLowerInvariant();
                 }
                 if (!string.Equals(calculado, sha256Esperado.Trim().ToLowerInvariant(), StringComparison.Ordinal))
                 {
@@ -461,7 +468,8 @@ public partial class MainForm : Form
     // lógicos o zoom diminui, até no mínimo 75%.
     private double ZoomPeloTamanho()
     {
-        var escala = DeviceDpi / 96.0;
+        using var tela = CreateGraphics();
+        var escala = tela.DpiX / 96.0;
         if (escala <= 0) escala = 1;
         var larguraLogica = webView.ClientSize.Width / escala;
         var alturaLogica = webView.ClientSize.Height / escala;

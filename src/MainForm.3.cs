@@ -17,11 +17,11 @@ public partial class MainForm : Form {
         : "https://painel.example";
 
     private static readonly string DefaultMasterUrl = $"{BaseUrl}/app";
-    private static readonly Color BrandBg = Color.FromArgb(20, 20, 18);
+    internal static readonly Color BrandBg = Color.FromArgb(20, 20, 18);
     private static readonly Color BrandSurface = Color.FromArgb(29, 27, 22);
     private static readonly Color BrandAccent = Color.FromArgb(7, 66, 181); // #0742b5
-    private static readonly Color BrandText = Color.FromArgb(243, 241, 234);
-    private static readonly Color BrandMuted = Color.FromArgb(173, 168, 156);
+    internal static readonly Color BrandText = Color.FromArgb(243, 241, 234);
+    internal static readonly Color BrandMuted = Color.FromArgb(173, 168, 156);
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(20) };
     private static readonly string ArquivoDaBarra = Path.Combine(Pastas.Raiz, "cor-da-barra.txt");
 

@@ -33,10 +33,10 @@ public partial class MainForm : Form
     {
         if (semConexao || reconexaoTimer != null) return;
         semConexao = true;
-        lblStatus.Invoke(() =>
+        status.Invoke(() =>
         {
-            lblStatus.Text = "Sem conexão com a central. Tentando o endereço reserva...";
-            lblStatus.BackColor = Color.OrangeRed;
+            status.Text = "Sem conexão com a central. Tentando o endereço reserva...";
+            status.BackColor = Color.OrangeRed;
         });
         reconexaoTimer = new System.Windows.Forms.Timer { Interval = 10000 };
         reconexaoTimer.Tick += async (_, _) =>
@@ -57,5 +57,55 @@ public partial class MainForm : Form
             catch { /* segue tentando */ }
         };
         reconexaoTimer.Start();
+    }
+
+    // Sem internet neste computador: avisa no rodapé e segue tentando sozinho.
+    private void MostrarSemConexao()
+    {
+        semConexao = true;
+        Registro.Escrever("sem internet; tentando de novo sozinho");
+        AvisarNoRodape("Sem internet neste computador. O NorsaRix tenta de novo sozinho.");
+        reconexaoTimer.Stop();
+        reconexaoTimer.Start();
+    }
+
+    // A rede voltou: só reabre o painel depois de duas respostas seguidas dele.
+    private async Task VerificarVolta()
+    {
+        volta?.Stop();
+        try
+        {
+            using var r = await Http.GetAsync($"{BaseUrl}/health");
+            confirmacoesDeVolta = r.IsSuccessStatusCode ? confirmacoesDeVolta + 1 : 0;
+        }
+        catch { confirmacoesDeVolta = 0; }
+        if (confirmacoesDeVolta < 2) { volta?.Start(); return; }
+        semConexao = false;
+        Registro.Escrever("painel voltou");
+        webView.CoreWebView2?.Navigate(masterUrl);
+    }
+
+    // A internet está aí, o painel é que não respondia: uma conferência e, voltando, reabre.
+    private async Task ReconectarPainel()
+    {
+        try
+        {
+            using var r = await Http.GetAsync($"{BaseUrl}/health");
+            if (!r.IsSuccessStatusCode) return;
+            reconexaoTimer.Stop();
+            Registro.Escrever("painel respondeu de novo");
+            webView.CoreWebView2?.Navigate(masterUrl);
+        }
+        catch { /* o reconexaoTimer segue tentando */ }
+    }
+
+    // Para o mini terminal e esquece o endereço: a próxima configuração pode abrir de novo.
+    private void PararPreview(string motivo)
+    {
+        terminalTimer.Stop();
+        if (miniTerminalUrl.Length == 0) return;
+        Registro.Escrever("mini terminal parado (" + motivo + ") depois de "
+            + (int)(DateTime.UtcNow - miniTerminalCriadoEm).TotalSeconds + " s");
+        miniTerminalUrl = "";
     }
 }

@@ -1,4 +1,5 @@
 using System.Net.Http;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Web.WebView2.Core;
@@ -28,7 +29,7 @@ public partial class MainForm : Form
     private string selectedPrinter = "";
     private readonly System.Windows.Forms.Timer filaTimer = new();
     private readonly System.Windows.Forms.Timer avisosTimer = new();
-    private readonly System.Windows.Forms.Timer reconexaoTimer = new();
+    private System.Windows.Forms.Timer reconexaoTimer = new();
     private string deviceId = "";
     private List<string> lojas = new();
     private DateTime lojasEm = DateTime.MinValue;
@@ -62,6 +63,34 @@ public partial class MainForm : Form
     private List<PrinterOption> impressorasDetectadas = new();
     private DateTime ultimaListaPedida = DateTime.MinValue;
     private DateTime ultimaVarredura = DateTime.MinValue;
+
+    private const string CurrentVersion = "2.5.12";
+    private const string ChaveDeInicio = @"Software\Microsoft\Windows\CurrentVersion\Run";
+    private const string NomeNoInicio = "NorsaRix";
+    private bool loadingZoom;
+    private bool loadingPrinters;
+    private bool painelAssumiu;
+    private bool saindoDeVerdade;
+    private bool avisouBandeja;
+    private bool semConexao;
+    private bool conferindoQueda;
+    private bool configSyncInFlight;
+    private bool atualizando;
+    private bool registrandoChave;
+    private bool contaSuperadmin;
+    private bool ocupadoNaFila;
+    private int reconexaoTentativas;
+    private int confirmacoesDeVolta;
+    private int impressasNaSessao;
+    private string miniTerminalUrl = "";
+    private DateTime miniTerminalCriadoEm = DateTime.MinValue;
+    private readonly System.Windows.Forms.Timer terminalTimer = new();
+    private System.Windows.Forms.Timer? volta;
+    private Task<List<PrinterOption>>? varreduraEmAndamento;
+    // A conferência de fora: o HttpClient não aceita trocar o Timeout depois do primeiro pedido.
+    private static readonly HttpClient externo = new() { Timeout = TimeSpan.FromSeconds(6) };
+    // As lojas que este computador atende, para o diagnóstico de queda.
+    private string joinedResult => string.Join(",", lojas);
 
     public MainForm()
     {
@@ -153,7 +182,6 @@ public partial class MainForm : Form
         // Quando a janela redimensiona (usuário maximiza, arrasta ou muda DPI),
         // re-aplica o zoom automático pra página continuar enquadrada.
         webView.SizeChanged += (_, _) => { if (zoomAutomatico) ApplyPageZoom(); };
-        DpiChanged += (_, _) => { if (zoomAutomatico) ApplyPageZoom(); };
     }
 
     private void MontarFaixaDeAtualizacao()
@@ -312,6 +340,26 @@ public partial class MainForm : Form
         }
         catch (Exception ex) { Registro.Escrever($"barra de titulo: {ex.Message}"); }
     }
+
+    [DllImport("dwmapi.dll")]
+    private static extern int DwmSetWindowAttribute(IntPtr hwnd, int atributo, ref int valor, int tamanho);
+    [DllImport("user32.dll")]
+    private static extern bool SetWindowPos(IntPtr hWnd, IntPtr depoisDe, int x, int y, int largura, int altura, uint flags);
+
+    // Roda em toda página: manda ao app a cor do topo (theme-color, ou o fundo da barra do
+    // topo ou do body) para a barra de título acompanhar o painel.
+    private const string ScriptCorDaBarra = @"(() => {
+  const enviar = () => {
+    const meta = document.querySelector('meta[name=""theme-color""]');
+    let cor = meta && meta.content;
+    if (!cor) {
+      const topo = document.querySelector('header, nav') || document.body;
+      cor = topo ? getComputedStyle(topo).backgroundColor : '';
+    }
+    if (cor && window.chrome && window.chrome.webview) window.chrome.webview.postMessage({ nb: 'barra', cor });
+  };
+  if (document.readyState === 'loading') document.addEventListener('DOMContentLoaded', enviar); else enviar();
+})();";
 
     private void AtualizarRodape()
     {
@@ -483,6 +531,10 @@ public partial class MainForm : Form
         telaObrigatoria.Resize += (_, _) => CentralizarCaixa(caixa);
         caixa.SizeChanged += (_, _) => CentralizarCaixa(caixa);
     }
+
+    private void CentralizarCaixa(Control caixa) =>
+        caixa.Location = new Point(Math.Max(0, (telaObrigatoria.ClientSize.Width - caixa.Width) / 2),
+            Math.Max(0, (telaObrigatoria.ClientSize.Height - caixa.Height) / 2));
 
     private Button MakeButton(string text, Action action)
     {

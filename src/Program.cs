@@ -22,7 +22,7 @@ internal static class Program
         {
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
             {
-                FileName = Environment.ProcessPath ?? Application.ExecutablePath,
+                FileName = Application.ExecutablePath,
                 Arguments = "--bandeja --reiniciado",
                 UseShellExecute = true
             });

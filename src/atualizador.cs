@@ -48,7 +48,7 @@ internal static class Atualizador
             using var conteudo = new StringContent(corpo,
                 System.Text.Encoding.UTF8, "application/json");
             using var resp = await Http.PostAsync(baseUrl + "/api/apps/check", conteudo, cancelar);
-            var texto = await resp.Content.ReadAsStringAsync(cancelar);
+            var texto = await resp.Content.ReadAsStringAsync();
 
             // Válvula de teste: simula a resposta do painel, com um download que
             // aponta para um arquivo inexistente.
@@ -112,7 +112,7 @@ internal static class Atualizador
             if (string.IsNullOrWhiteSpace(sha)) return false;
             using var algoritmo = SHA256.Create();
             using var fs = File.OpenRead(caminho);
-            var hash = Convert.ToHexString(await algoritmo.ComputeHashAsync(fs)).ToLowerInvariant();
+            var hash = BitConverter.ToString(await Task.Run(() => algoritmo.ComputeHash(fs))).Replace("-", "").ToLowerInvariant();
             return string.Equals(hash, sha.Trim().ToLowerInvariant(), StringComparison.Ordinal);
         }
         catch { return false; }
@@ -138,16 +138,16 @@ internal static class Atualizador
                 resp.EnsureSuccessStatusCode();
                 var total = resp.Content.Headers.ContentLength ?? 0L;
 
-                await using var origem = await resp.Content.ReadAsStreamAsync(cancelar);
-                await using var arquivo = new FileStream(parcial, FileMode.Create, FileAccess.Write, FileShare.None);
+                using var origem = await resp.Content.ReadAsStreamAsync();
+                using var arquivo = new FileStream(parcial, FileMode.Create, FileAccess.Write, FileShare.None);
 
                 var buffer = new byte[81920];
                 long lidos = 0;
                 var ultimoAviso = DateTime.MinValue;
                 int n;
-                while ((n = await origem.ReadAsync(buffer, cancelar)) > 0)
+                while ((n = await origem.ReadAsync(buffer, 0, buffer.Length, cancelar)) > 0)
                 {
-                    await arquivo.WriteAsync(buffer.AsMemory(0, n), cancelar);
+                    await arquivo.WriteAsync(buffer, 0, n, cancelar);
                     lidos += n;
                     if (progresso is not null && (DateTime.Now - ultimoAviso).TotalMilliseconds > 200)
                     {
