@@ -284,13 +284,12 @@ public class TarefasTests : Teste
     [Fact]
     public Task EnderecoAtual_SegueOMasterUrlDaMesmaOrigemEIgnoraOutra() => NaTela(async () =>
     {
+        await Api("/teste/config", new { master_url = BaseUrl + "/app/loja/nova" });
         var janela = await Abrir();
         try
         {
-            await Api("/teste/config", new { master_url = BaseUrl + "/app/loja/nova" });
-            await Chamar(janela, "MigrarParaHiveAsync");
-            Assert.Equal(BaseUrl + "/app/loja/nova", Campo<string>(janela, "masterUrl"));
             await Ate(() => Endereco(janela).EndsWith("/app/loja/nova"));
+            Assert.Equal(BaseUrl + "/app/loja/nova", Campo<string>(janela, "masterUrl"));
 
             await Api("/teste/config", new { master_url = "https://outro.example/app" });
             await Chamar(janela, "MigrarParaHiveAsync");
