@@ -30,7 +30,8 @@ public class RegrasTests : Teste
         Assert.False((bool)(await Chamar(janela, "EscolherImpressoraSozinho", empate))!);
         Assert.Equal("", Campo<string>(janela, "selectedPrinter"));
 
-        var opcoes = Opcoes(("Microsoft Print to PDF", "pos 80mm", "PORTPROMPT:"), ("Elgin i9", "Elgin", "USB001"), ("Escritorio", "HP", "IP_1"));
+        // Sem o descarte, o PDF (pos, 80mm, thermal, receipt e USB: 43 pontos) passaria a Elgin (23).
+        var opcoes = Opcoes(("Microsoft Print to PDF", "POS 80mm Thermal Receipt", "USB003"), ("Elgin i9", "Elgin", "USB001"), ("Escritorio", "HP", "IP_1"));
         Assert.True((bool)(await Chamar(janela, "EscolherImpressoraSozinho", opcoes))!);
         Assert.Equal("Elgin i9", Campo<string>(janela, "selectedPrinter"));
 
@@ -108,12 +109,16 @@ public class RegrasTests : Teste
     });
 
     [Fact]
-    public void Spooler_ImpressoraDesconhecidaFalhaComOCodigoDoWindows()
+    public void Spooler_ImpressoraDesconhecidaFalhaComOCodigoDoWindowsEOStatusViraPalavra()
     {
         var erro = Assert.Throws<InvalidOperationException>(() => ImpressoraWindows.Imprimir("Nao Existe", "x", "teste"));
         Assert.Contains("1801", erro.Message);
         Assert.Equal("não encontrada", ImpressoraWindows.Estado("Nao Existe"));
         Assert.Equal("pronta", ImpressoraWindows.Estado("POS-80 Termica"));
+        var status = Path.Combine(Impressoras, "Escritorio", "status");
+        File.WriteAllText(status, "0x10"); // PRINTER_STATUS_PAPER_OUT
+        try { Assert.Equal("sem papel", ImpressoraWindows.Estado("Escritorio")); }
+        finally { File.Delete(status); }
     }
 
     [Fact]

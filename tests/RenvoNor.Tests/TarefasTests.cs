@@ -266,16 +266,20 @@ public class TarefasTests : Teste
     });
 
     [Fact]
-    public Task LinksDeFora_ChatSaiDoAppEOPainelAbreDentro() => NaTela(async () =>
+    public Task LinksDeFora_MapaNaoSaiDoPainelEOPainelAbreDentro() => NaTela(async () =>
     {
         var janela = await Abrir();
         try
         {
-            DaPagina.Mandar("window.open https://wa.me/5511999");
+            var vistas = new List<string>();
+            Campo<Microsoft.Web.WebView2.WinForms.WebView2>(janela, "webView").CoreWebView2!.NavigationStarting += (_, e) => vistas.Add(e.Uri);
+            DaPagina.Mandar("location https://www.google.com/maps/place/x");
+            await Ate(() => vistas.Contains("https://www.google.com/maps/place/x"));
+            Assert.StartsWith(BaseUrl, Endereco(janela));
+            DaPagina.Mandar("location " + BaseUrl + "/app/loja/pedidos");
+            await Ate(() => Endereco(janela).EndsWith("/app/loja/pedidos"));
             DaPagina.Mandar("window.open " + BaseUrl + "/app/loja/dentro");
             await Ate(() => Endereco(janela).EndsWith("/app/loja/dentro"));
-            Assert.Contains("nao abriu link de fora", Log());
-            Assert.True((bool)(await Chamar(null, "AbreFora", new Uri("https://www.google.com/maps/place/x")))!);
             Assert.False((bool)(await Chamar(null, "AbreFora", new Uri("https://www.google.com/search?q=x")))!);
         }
         finally { Fechar(janela); }
