@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json;
 using Timer = System.Windows.Forms.Timer;
@@ -40,7 +41,7 @@ public abstract class Teste
         Portas = Environment.GetEnvironmentVariable("PORTAS_COM_DIR")!;
         if (Environment.GetEnvironmentVariable("NORSARIX_TESTE_URL") == null)
             Environment.SetEnvironmentVariable("NORSARIX_TESTE_URL", "https://staging.painel.test:5443");
-        BaseUrl = MainForm.BaseUrl;
+        BaseUrl = EnderecoDoPainel();
         Console.SetIn(DaPagina);
         Console.SetOut(TextWriter.Synchronized(ParaPagina));
 
@@ -60,6 +61,11 @@ public abstract class Teste
         pronta.Wait();
         tela = criada;
     }
+
+    // O Mono inicia a MainForm ao compilar o método que a lê; os caminhos estáticos dela (a cor da barra)
+    // só podem ser fixados depois de XDG_DATA_HOME apontar para a pasta dos testes.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static string EnderecoDoPainel() => MainForm.BaseUrl;
 
     // Cada teste começa com a pasta de dados vazia e o painel na configuração de fábrica.
     protected Teste()
