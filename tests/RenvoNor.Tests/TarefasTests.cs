@@ -266,7 +266,7 @@ public class TarefasTests : Teste
     });
 
     [Fact]
-    public Task LinksDeFora_MapaNaoSaiDoPainelEOPainelAbreDentro() => NaTela(async () =>
+    public Task LinksDeFora_MapaSaiDoAppEOPainelAbreDentro() => NaTela(async () =>
     {
         var janela = await Abrir();
         try
