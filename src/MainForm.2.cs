@@ -165,6 +165,8 @@ public partial class MainForm : Form
 
     private static void AbrirFora(string url)
     {
+        // Só links da web, de e-mail e de telefone vão para o Windows; arquivo local ou protocolo de programa, não.
+        if (!Uri.TryCreate(url, UriKind.Absolute, out var u) || u.Scheme is not ("https" or "http" or "mailto" or "tel")) return;
         try { Process.Start(new ProcessStartInfo(url){ UseShellExecute = true }); }
         catch (Exception e) { Registro.Escrever("nao abriu link de fora: " + e.Message); }
     }
