@@ -22,13 +22,14 @@ public abstract class Teste
     protected static readonly StringWriter ParaPagina = new();
     private static readonly HttpClient painel = new(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false });
     private static Control tela = null!;
+    private static readonly string raiz;
 
     static Teste()
     {
         var tmp = Path.Combine(Path.GetTempPath(), "norsarix-testes-" + Guid.NewGuid().ToString("N").Substring(0, 8));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(tmp, "dados"));
         Environment.SetEnvironmentVariable("INSTALADOR_REGISTRO", RegistroDoInstalador = Path.Combine(tmp, "instalador.txt"));
-        var raiz = AppDomain.CurrentDomain.BaseDirectory;
+        raiz = AppDomain.CurrentDomain.BaseDirectory;
         while (!Directory.Exists(Path.Combine(raiz, "stubs"))) raiz = Path.GetDirectoryName(raiz)!;
         var exemplo = Process.Start(new ProcessStartInfo("bash", $"\"{raiz}/stubs/spooler/exemplo.sh\" \"{tmp}\"")
             { RedirectStandardOutput = true, UseShellExecute = false })!;
@@ -137,6 +138,18 @@ public abstract class Teste
         if (resultado is not Task tarefa) return resultado;
         await tarefa;
         return tarefa.GetType().IsGenericType ? tarefa.GetType().GetProperty("Result")!.GetValue(tarefa) : null;
+    }
+
+    /// <summary>A internet de volta: um segundo painel de teste, que também responde à conferência de fora (www.gstatic.cn:443).</summary>
+    protected static async Task<Process> InternetDeVolta()
+    {
+        var fora = Process.Start(new ProcessStartInfo("bash",
+            $"-c 'PAINEL_PORTA=5446 PAINEL_FORA=1 exec dotnet \"{raiz}/stubs/Painel/bin/Debug/net10.0/Painel.dll\" >/dev/null 2>&1'") { UseShellExecute = false })!;
+        for (var i = 0; ; i++)
+        {
+            try { using var resposta = await painel.GetAsync("https://www.gstatic.cn/generate_204"); return fora; }
+            catch when (i < 150) { await Task.Delay(200); }
+        }
     }
 
     protected static string Endereco(MainForm janela) => Campo<Microsoft.Web.WebView2.WinForms.WebView2>(janela, "webView").Source?.ToString() ?? "";

@@ -210,6 +210,21 @@ public class TarefasTests : Teste
             Assert.True(Campo<bool>(janela, "semConexao"));
             await Chamar(janela, "VerificarVolta");
             Assert.False(Campo<bool>(janela, "semConexao"));
+
+            // A internet volta depois de outra queda: o mesmo cliente da conferência de fora vê a rede
+            // de volta, e numa nova queda do painel não diz que falta internet.
+            await Chamar(janela, "ConfirmarQuedaDeRede", CoreWebView2WebErrorStatus.CannotConnect);
+            Assert.True(Campo<bool>(janela, "semConexao"));
+            var fora = await InternetDeVolta();
+            try
+            {
+                await Chamar(janela, "TentarReconectar");
+                Assert.StartsWith("Rede voltou", Campo<Label>(janela, "status").Text);
+                await Ate(() => !Campo<bool>(janela, "semConexao"));
+                await Chamar(janela, "ConfirmarQuedaDeRede", CoreWebView2WebErrorStatus.CannotConnect);
+                Assert.False(Campo<bool>(janela, "semConexao"));
+            }
+            finally { fora.Kill(); fora.WaitForExit(); }
         }
         finally { Fechar(janela); }
     });
@@ -275,6 +290,12 @@ public class TarefasTests : Teste
             Campo<Microsoft.Web.WebView2.WinForms.WebView2>(janela, "webView").CoreWebView2!.NavigationStarting += (_, e) => vistas.Add(e.Uri);
             DaPagina.Mandar("location https://www.google.com/maps/place/x");
             await Ate(() => vistas.Contains("https://www.google.com/maps/place/x"));
+            Assert.StartsWith(BaseUrl, Endereco(janela));
+            // Esta máquina não tem quem abra links: cada um entregue ao sistema deixa uma linha no registro.
+            // Um arquivo local não sai do app nem vai ao sistema.
+            DaPagina.Mandar("location file:///etc/hostname");
+            await Ate(() => vistas.Contains("file:///etc/hostname"));
+            Assert.Single(Log().Split('\n'), l => l.Contains("nao abriu link de fora"));
             Assert.StartsWith(BaseUrl, Endereco(janela));
             DaPagina.Mandar("location " + BaseUrl + "/app/loja/pedidos");
             await Ate(() => Endereco(janela).EndsWith("/app/loja/pedidos"));
