@@ -31,7 +31,7 @@ public partial class MainForm : Form
     // e então reabre no mesmo lugar, pronto para uso.
     private void EntrarModoReconexao()
     {
-        if (semConexao || reconexaoTimer != null) return;
+        if (semConexao || reconexaoTimer.Enabled) return;
         semConexao = true;
         status.Invoke(() =>
         {
