@@ -179,6 +179,8 @@ public partial class MainForm : Form
         RestaurarJanela();
         Shown += async (_, _) => await Start();
         FormClosing += AoFechar;
+        // Minimizada, a janela guarda se estava maximizada: é assim que volta da bandeja e na próxima abertura.
+        Resize += (_, _) => { if (WindowState != FormWindowState.Minimized) janelaMaximizada = WindowState == FormWindowState.Maximized; };
         // Quando a janela redimensiona (usuário maximiza, arrasta ou muda DPI),
         // re-aplica o zoom automático pra página continuar enquadrada.
         webView.SizeChanged += (_, _) => { if (zoomAutomatico) ApplyPageZoom(); };
@@ -479,7 +481,7 @@ public partial class MainForm : Form
             // When minimised or maximised, Bounds is not the normal-state rectangle, so
             // RestoreBounds is saved instead.
             var b = WindowState == FormWindowState.Normal ? Bounds : RestoreBounds;
-            janelaMaximizada = WindowState == FormWindowState.Maximized;
+            if (WindowState != FormWindowState.Minimized) janelaMaximizada = WindowState == FormWindowState.Maximized;
             File.WriteAllText(ArquivoDaJanela, $"{b.X};{b.Y};{b.Width};{b.Height};{(janelaMaximizada ? 1 : 0)}");
         }
         catch { }
