@@ -106,8 +106,8 @@ internal static class ImpressoraBluetooth
         {
             // The 35 s limit covers the 800 ms retry, the 15 s write timeout per chunk and the 400
             // ms close pause. The limit can still expire on long notes that are written slowly.
-            var (tempoPorta, viaPorta, falha) = ComLimite("porta " + porta, 35000, enviado => EnviarPelaPorta(porta, bytes, enviado));
-            if (tempoPorta) return;
+            var (portaNoTempo, viaPorta, falha) = ComLimite("porta " + porta, 35000, enviado => EnviarPelaPorta(porta, bytes, enviado));
+            if (portaNoTempo) return;
             // Pela porta enviou, mas o Windows demorou para fechar.
             if (viaPorta) { Registro.Escrever("Bluetooth " + cliente + ": nota enviada pela " + porta + ", mas o Windows demorou para fechar a porta - seguindo"); return; }
             falhaPorta = falha;
@@ -116,17 +116,17 @@ internal static class ImpressoraBluetooth
         // A porta do Windows não serviu: conecta pelo endereço do pareamento, direto pelo driver Bluetooth.
         if (endereco.Length > 0)
         {
-            var (tempoDireto, viaDireto, falhaDireto) = ComLimite("conexão direta", 30000, enviado => EnviarPeloEndereco(endereco, bytes, enviado));
+            var (diretoNoTempo, viaDireto, falhaDireto) = ComLimite("conexão direta", 30000, enviado => EnviarPeloEndereco(endereco, bytes, enviado));
             // The direct connection finished or wrote every byte. The failed port attempt is
             // logged only as the reason for the fallback.
-            if (tempoDireto || viaDireto) { Registro.Escrever("Bluetooth " + cliente + ": impressa pela conexão direta (" + falhaPorta + ")"); return; }
+            if (diretoNoTempo || viaDireto) { Registro.Escrever("Bluetooth " + cliente + ": impressa pela conexão direta (" + falhaPorta + ")"); return; }
             throw new InvalidOperationException("Não conectou na impressora Bluetooth " + cliente + ". Confira se ela está ligada, perto do computador e sem outro celular conectado nela. (" + falhaPorta + "; conexão direta: " + falhaDireto + ")");
         }
         throw new InvalidOperationException("Não conectou na impressora Bluetooth " + cliente + " (" + porta + "). Confira se ela está ligada, perto do computador e sem outro celular conectado nela. (" + falhaPorta + ")");
     }
 
     // Uma tentativa gruda se a impressora não aceita - então o envio roda em thread própria com limite de tempo.
-    private static (bool Tempo, bool Enviado, string Falha) ComLimite(string caminho, int limiteMs, Action<Action> envio)
+    private static (bool NoTempo, bool Enviado, string Falha) ComLimite(string caminho, int limiteMs, Action<Action> envio)
     {
         var tudoEnviado = 0;
         Exception? falha = null;

@@ -248,15 +248,15 @@ public partial class MainForm : Form {
                     return;
                 }
             }
-            var hwStatus = LoadSelectedPrinter();
-            if (hwStatus.Length == 0) {
+            var impressoraSalva = LoadSelectedPrinter();
+            if (impressoraSalva.Length == 0) {
                 status.Text = "Não encontrei uma impressora de cupom. Escolha a impressora em \"Este computador\".";
                 return;
             }
             // LoadSelectedPrinter returned a different printer than the chosen one. Nothing
             // prints, so notes don't go to the wrong device.
-            if (!string.Equals(hwStatus, selectedPrinter, StringComparison.OrdinalIgnoreCase)) {
-                AvisarNoRodape("A impressora escolhida (" + hwStatus + ") não foi encontrada. Confira se está ligada e o cabo, ou escolha outra em \"Este computador\".");
+            if (!string.Equals(impressoraSalva, selectedPrinter, StringComparison.OrdinalIgnoreCase)) {
+                AvisarNoRodape("A impressora escolhida (" + impressoraSalva + ") não foi encontrada. Confira se está ligada e o cabo, ou escolha outra em \"Este computador\".");
                 return;
             }
             var impressora = selectedPrinter;

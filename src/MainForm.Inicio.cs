@@ -217,7 +217,7 @@ public partial class MainForm : Form
             }
             var medido = (int)(DateTime.UtcNow - inicio).TotalMilliseconds;
             Registro.Escrever("confirmou queda: " + (codigo?.ToString() ?? "sem resposta") + " em " + medido + "ms");
-            Registro.Diagnostico("queda do painel", "webview=" + (int)s + " externo=" + (codigo?.ToString() ?? "falhou") + " " + medido + "ms (" + joinedResult + ")");
+            Registro.Diagnostico("queda do painel", "webview=" + (int)s + " externo=" + (codigo?.ToString() ?? "falhou") + " " + medido + "ms (" + LojasEmTexto + ")");
             if (codigo == null) MostrarSemConexao();
             else if (painelAssumiu) { _ = ReconectarPainel(); PararPreview("queda"); reconexaoTimer.Stop(); reconexaoTimer.Start(); }
             else webView.CoreWebView2?.Reload();
@@ -333,16 +333,16 @@ public partial class MainForm : Form
             var body = JsonSerializer.Serialize(new { platform = "windows", version = CurrentVersion });
             using var content = new StringContent(body, Encoding.UTF8, "application/json");
             using var response = await Http.PostAsync(BaseUrl + "/api/apps/check", content);
-            var parsed = await response.Content.ReadAsStringAsync();
+            var responseBody = await response.Content.ReadAsStringAsync();
             // Gancho de teste do fluxo de atualização, fora do caminho normal: se a variável
             // estiver ligada, inventa uma versão e ignora a resposta do site.
             var simulada = Environment.GetEnvironmentVariable("SOLTARA_SIMULAR_ATUALIZACAO") ?? "";
             if (simulada is "normal" or "obrigatoria")
-                parsed = JsonSerializer.Serialize(new {
+                responseBody = JsonSerializer.Serialize(new {
                     ok = true, latest_version = "9.9.9", update_available = true,
                     update_required = simulada == "obrigatoria",
                     download_url = "/simulacao-inexistente.exe", sha256 = "" });
-            using var json = JsonDocument.Parse(parsed);
+            using var json = JsonDocument.Parse(responseBody);
             var root = json.RootElement;
             if (!root.TryGetProperty("ok", out var ok) || !ok.GetBoolean()) { reverAtualizacao.Start(); return; }
             var latest = root.GetProperty("latest_version").GetString() ?? CurrentVersion;

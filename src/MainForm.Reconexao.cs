@@ -17,8 +17,8 @@ public partial class MainForm : Form
             using var doc = JsonDocument.Parse(json);
             var raiz = doc.RootElement;
             if (raiz.TryGetProperty("ok", out var ok) && ok.GetBoolean()
-                && raiz.TryGetProperty("master_url", out var mm)
-                && MesmaOrigemSegura(mm.GetString(), out var onde) && onde != masterUrl)
+                && raiz.TryGetProperty("master_url", out var master)
+                && MesmaOrigemSegura(master.GetString(), out var onde) && onde != masterUrl)
             {
                 masterUrl = onde;
                 webView.CoreWebView2?.Navigate(onde);

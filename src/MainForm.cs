@@ -90,7 +90,7 @@ public partial class MainForm : Form
     // A conferência de fora: o HttpClient não aceita trocar o Timeout depois do primeiro pedido.
     private static readonly HttpClient externo = new() { Timeout = TimeSpan.FromSeconds(6) };
     // As lojas que este computador atende, para o diagnóstico de queda.
-    private string joinedResult => string.Join(",", lojas);
+    private string LojasEmTexto => string.Join(",", lojas);
 
     public MainForm()
     {
