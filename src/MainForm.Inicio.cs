@@ -70,7 +70,7 @@ public partial class MainForm : Form
     {
         try
         {
-            Registro.Escrever("abriu versao 2.5.12 em " + Environment.MachineName);
+            Registro.Escrever("abriu versao " + CurrentVersion + " em " + Environment.MachineName);
             if (Environment.GetCommandLineArgs().Contains("--bandeja"))
                 Hide();
             var pasta = Path.Combine(Pastas.Raiz, "WebView2");
@@ -81,7 +81,7 @@ public partial class MainForm : Form
 
             core.Settings.AreDevToolsEnabled = false;
             core.Settings.IsStatusBarEnabled = false;
-            core.Settings.UserAgent = core.Settings.UserAgent + " NorsaRixApp/2.5.12 SoltaraApp/2.5.12";
+            core.Settings.UserAgent = core.Settings.UserAgent + $" NorsaRixApp/{CurrentVersion} SoltaraApp/{CurrentVersion}";
 
             core.WebMessageReceived += (_, evento) => AtenderPedidoDaPagina(evento);
             await core.AddScriptToExecuteOnDocumentCreatedAsync(ScriptCorDaBarra);

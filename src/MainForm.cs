@@ -64,7 +64,7 @@ public partial class MainForm : Form
     private DateTime ultimaListaPedida = DateTime.MinValue;
     private DateTime ultimaVarredura = DateTime.MinValue;
 
-    private const string CurrentVersion = "2.5.12";
+    internal const string CurrentVersion = "2.5.12";
     private const string ChaveDeInicio = @"Software\Microsoft\Windows\CurrentVersion\Run";
     private const string NomeNoInicio = "NorsaRix";
     private bool loadingZoom;

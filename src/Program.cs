@@ -98,7 +98,7 @@ internal static class Program
         if (!Environment.GetCommandLineArgs().Contains("--reiniciado"))
         {
             Abertura.Resultado fim;
-            using (var abertura = new Abertura(MainForm.BaseUrl, "2.5.12"))
+            using (var abertura = new Abertura(MainForm.BaseUrl, MainForm.CurrentVersion))
             {
                 Application.Run(abertura);
                 fim = abertura.Fim;
