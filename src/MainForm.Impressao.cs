@@ -1,7 +1,3 @@
-using System.Drawing.Drawing2D;
-using System.Drawing.Printing;
-using System.Net.Http.Headers;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
 

@@ -3,9 +3,6 @@ using System.Net;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Web.WebView2.Core;
-using Microsoft.Win32;
-using System.Globalization;
-using RenvoNor;
 
 namespace RenvoNor;
 
