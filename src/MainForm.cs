@@ -479,7 +479,6 @@ public partial class MainForm : Form
             // When minimised or maximised, Bounds is not the normal-state rectangle, so
             // RestoreBounds is saved instead.
             var b = WindowState == FormWindowState.Normal ? Bounds : RestoreBounds;
-            if (WindowState != FormWindowState.Minimized) janelaMaximizada = WindowState == FormWindowState.Maximized;
             File.WriteAllText(ArquivoDaJanela, $"{b.X};{b.Y};{b.Width};{b.Height};{(janelaMaximizada ? 1 : 0)}");
         }
         catch { }
